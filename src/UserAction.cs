@@ -1,0 +1,9 @@
+namespace BTEAdapter
+{
+    enum UserAction
+    {
+        None,
+        Done,
+        Stop
+    }
+}

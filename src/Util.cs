@@ -1,0 +1,45 @@
+using System;
+using System.Diagnostics;
+using System.Windows.Forms;
+using Microsoft.Win32;
+
+namespace BTEAdapter
+{
+    static class Util
+    {
+        const string RUN_KEY = "Software\\Microsoft\\Windows\\CurrentVersion\\Run";
+        const string APP_NAME = "BTEAdapter";
+
+        public static void OpenLink(string url)
+        {
+            try
+            {
+                Process.Start(url);
+            }
+            catch { }
+        }
+
+        public static bool IsStartupEnabled()
+        {
+            using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RUN_KEY))
+            {
+                return key != null && key.GetValue(APP_NAME) != null;
+            }
+        }
+
+        public static void EnableStartup(bool enable)
+        {
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(RUN_KEY))
+            {
+                if (enable)
+                {
+                    key.SetValue(APP_NAME, "\"" + Application.ExecutablePath + "\"");
+                }
+                else
+                {
+                    key.DeleteValue(APP_NAME, false);
+                }
+            }
+        }
+    }
+}
