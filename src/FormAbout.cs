@@ -89,9 +89,12 @@ namespace BTEAdapter
                     this.ClientRectangle);
             }
             g0.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-            g0.DrawImage(Properties.Resources.bte_art_icon, new Point(30,30));
+            using (Bitmap art = Properties.Resources.bte_art_icon)
+            {
+                g0.DrawImage(art, new Point(30,30));
+            }
 
-            Font f = new Font(this.Font.FontFamily, 20f);
+            using (Font f = new Font(this.Font.FontFamily, 20f))
             using (SolidBrush bt = new SolidBrush(Color.FromArgb(50, Color.Black)))
             {
                 g0.DrawString("Example JSC", f, bt, new PointF(203, 103));

@@ -68,11 +68,33 @@ namespace BTEAdapter
             "msi" ,
             "rpm"
             ,"deb"
+            ,"pif"
+            ,"scr"
+            ,"hta"
+            ,"vbs"
+            ,"ws"
+            ,"wsf"
+            ,"wsc"
+            ,"wsh"
+            ,"sct"
+            ,"shb"
+            ,"shs"
+            ,"reg"
+            ,"msp"
+            ,"mst"
+            ,"chm"
+            ,"url"
+            ,"scf"
+            ,"application"
+            ,"appref-ms"
+            ,"psm1"
+            ,"ps1xml"
+            ,"psc1"
         };
 
         public bool SecurityCheck(WebSocketHeader header)
         {
-            return true;
+            return Util.IsPageOfThisMachine(header);
         }
 
         static string getExt(string fn)
@@ -92,7 +114,7 @@ namespace BTEAdapter
                 return false;
             }
 
-            string ext = getExt(path).ToLower();
+            string ext = getExt(path.TrimEnd('.', ' ')).ToLower();
             foreach (string e in preventExts)
             {
                 if (ext.Equals(e))
@@ -133,7 +155,7 @@ namespace BTEAdapter
                 server.Send(RES_ACCEPT);
 
                 // download file
-                filePath = Path.Combine(TempFolderPath, DateTime.Now.Ticks + "_" + fileName);
+                filePath = Path.Combine(TempFolderPath, DateTime.Now.Ticks + "_" + Path.GetFileName(fileName));
                 using (FileStream s = File.Open(filePath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None))
                 {
                     server.ReceiveBinary(s, out ft);
@@ -180,10 +202,11 @@ namespace BTEAdapter
         void EditFile(WSServer server, EventCode wf, string filePath, Process process, ref bool skipKill)
         {
             // khoi dong editor
+            bool editorStarted;
             try
             {
                 Console.WriteLine("Openning editor.");
-                process.Start();
+                editorStarted = process.Start();
             }
             catch
             {
@@ -233,7 +256,7 @@ namespace BTEAdapter
                 | EventCode.Changed
                 | EventCode.Closed;
 
-            if (!fw.IsFileOpening() && process.HasExited)
+            if (!fw.IsFileOpening() && editorStarted && process.HasExited)
             {
                 Console.WriteLine("Error: File not opened.");
                 server.Send(OS_FAILED);
@@ -274,7 +297,7 @@ namespace BTEAdapter
                         Console.WriteLine("File closed.");
                         if ((wf & EventCode.Closed) == EventCode.Closed)
                         {
-                            if (process.HasExited)
+                            if (editorStarted && process.HasExited)
                             {
                                 Console.WriteLine("Editor closed.");
                                 Console.WriteLine("Finish.");
@@ -317,7 +340,10 @@ namespace BTEAdapter
 
             using (Graphics g = Graphics.FromHwnd(hWnd))
             {
-                g.FillRectangle(new SolidBrush(Color.FromArgb(100, 255, 0, 0)), 0, 0, 200, 200);
+                using (SolidBrush b = new SolidBrush(Color.FromArgb(100, 255, 0, 0)))
+                {
+                    g.FillRectangle(b, 0, 0, 200, 200);
+                }
             }
         }
 

@@ -13,7 +13,7 @@ namespace BTEAdapter
         const string LOCAL_IP = "127.0.0.1";
         const int PORT_NUMBER = 58201;
 
-        const string _upgragePath = "http://updates.company.example/download/bte1.1/v{0}/nextver.xml";
+        const string _upgragePath = "https://updates.company.example/download/bte1.1/v{0}/nextver.xml";
         static WSServer server;
         static OpenFileProtocol prtOpenFile;
         static MenuItem itemFinish;
@@ -176,17 +176,20 @@ namespace BTEAdapter
 
         static bool IsServerRunning()
         {
+            WSClient cli = new WSClient(LOCAL_IP, PORT_NUMBER);
             try
             {
-                WSClient cli = new WSClient(LOCAL_IP, PORT_NUMBER);
                 cli.Connect();
                 string s = cli.ReceiveData();
-                cli.Close();
                 return true;
             }
             catch
             {
                 return false;
+            }
+            finally
+            {
+                cli.Close();
             }
         }
 

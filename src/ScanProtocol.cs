@@ -13,7 +13,7 @@ namespace BTEAdapter
 
         public bool SecurityCheck(WebSocketHeader header)
         {
-            return true;
+            return Util.IsPageOfThisMachine(header);
         }
 
         public void Perform(WSServer server, WebSocketHeader header)

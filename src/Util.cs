@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Windows.Forms;
 using Microsoft.Win32;
+using Daldaza.WebSocket;
 
 namespace BTEAdapter
 {
@@ -17,6 +18,15 @@ namespace BTEAdapter
                 Process.Start(url);
             }
             catch { }
+        }
+
+        // Browsers send the page's Origin; only pages of this machine, or clients that are no browser, are served.
+        public static bool IsPageOfThisMachine(WebSocketHeader header)
+        {
+            string origin;
+            Uri uri;
+            return !header.Headers.TryGetValue("Origin", out origin)
+                || (Uri.TryCreate(origin, UriKind.Absolute, out uri) && uri.IsLoopback);
         }
 
         public static bool IsStartupEnabled()

@@ -65,10 +65,14 @@ namespace BTEAdapter.Tests
             this.program = program;
         }
 
-        static ClientWebSocket Connect(string protocol)
+        static ClientWebSocket Connect(string protocol, string origin = null)
         {
             ClientWebSocket ws = new ClientWebSocket();
             ws.Options.AddSubProtocol(protocol);
+            if (origin != null)
+            {
+                ws.Options.SetRequestHeader("Origin", origin);
+            }
             ws.ConnectAsync(new Uri("ws://127.0.0.1:58201"), CancellationToken.None).Wait();
             return ws;
         }
@@ -125,14 +129,20 @@ namespace BTEAdapter.Tests
         [Fact]
         public void OpenFileRefusesAnExecutableAndReportsTheEditorFailure()
         {
-            using (ClientWebSocket ws = RequestEdit("setup.exe"))
+            foreach (string name in new[] { "setup.exe", "run.vbs", "setup.exe." })
             {
-                Assert.Equal("I", ReceiveString(ws));
-                Assert.Null(Receive(ws));
-                Assert.Empty(program.FilesLeft());
+                using (ClientWebSocket ws = RequestEdit(name))
+                {
+                    Assert.Equal("I", ReceiveString(ws));
+                    Assert.Null(Receive(ws));
+                    Assert.Empty(program.FilesLeft());
+                }
             }
 
-            using (ClientWebSocket ws = RequestEdit("report.docx"))
+            // A name with folders is kept inside the temp folder.
+            string outside = Path.Combine(Path.GetDirectoryName(program.TempFolder), "report.docx");
+            File.WriteAllText(outside, "kept");
+            using (ClientWebSocket ws = RequestEdit("x/../../../report.docx"))
             {
                 Assert.Equal("A", ReceiveString(ws));
                 Send(ws, Encoding.UTF8.GetBytes("document"), WebSocketMessageType.Binary);
@@ -141,6 +151,14 @@ namespace BTEAdapter.Tests
                 Assert.Null(Receive(ws));
                 Assert.Empty(program.FilesLeft());
             }
+            Assert.Equal("kept", File.ReadAllText(outside));
+        }
+
+        [Fact]
+        public void PagesOfOtherSitesAreRefused()
+        {
+            Assert.ThrowsAny<Exception>(() => Connect("openfile", "http://other.example"));
+            Assert.ThrowsAny<Exception>(() => Connect("scan", "http://other.example"));
         }
 
         [Fact]
@@ -151,7 +169,7 @@ namespace BTEAdapter.Tests
                 page.Save(program.ScannerPage, ImageFormat.Bmp);
             }
             byte[] expected = File.ReadAllBytes(program.ScannerPage);
-            using (ClientWebSocket ws = Connect("scan"))
+            using (ClientWebSocket ws = Connect("scan", "http://localhost:8080"))
             {
                 Assert.Equal("A", ReceiveString(ws));
                 Assert.Equal(expected, Receive(ws));
