@@ -13,7 +13,7 @@ namespace BTEAdapter
         const string LOCAL_IP = "127.0.0.1";
         const int PORT_NUMBER = 58201;
 
-        const string _upgragePath = "https://updates.company.example/download/bte1.1/v{0}/nextver.xml";
+        const string _upgradePath = "https://updates.company.example/download/bte1.1/v{0}/nextver.xml";
         static WSServer server;
         static OpenFileProtocol prtOpenFile;
         static MenuItem itemFinish;
@@ -93,7 +93,7 @@ namespace BTEAdapter
 
         static string getUpdateUrl(string version)
         {
-            return string.Format(_upgragePath, version);
+            return string.Format(_upgradePath, version);
         }
 
         static void prtOpenFile_ErrorReadFile(object sender, EventArgs e)
