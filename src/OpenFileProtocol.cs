@@ -107,7 +107,7 @@ namespace BTEAdapter
             return fn.Substring(i + 1);
         }
 
-        public bool SecurityCheck2(string path)
+        public bool SecurityCheckFileName(string path)
         {
             if (string.IsNullOrEmpty(path))
             {
@@ -146,7 +146,7 @@ namespace BTEAdapter
             string fileName = server.ReceiveString();
 
             //security check
-            if (!SecurityCheck2(fileName))
+            if (!SecurityCheckFileName(fileName))
             {
                 server.Send(RES_IGNORE);
             }
