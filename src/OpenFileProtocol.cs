@@ -367,7 +367,7 @@ namespace BTEAdapter
 
         bool CheckForceClose(WSServer server, string filepath, Process pr, ref bool skipKill)
         {
-            bool stop;
+            bool skip;
             if (ForceClose)
             {
                 ForceClose = false;
@@ -375,8 +375,8 @@ namespace BTEAdapter
                 Console.WriteLine("Force closed.");
                 Console.WriteLine("Finish.");
                 server.Send((byte)FileEventCode.Closed);
-                ProcessRequest(server, filepath, pr, out stop);
-                if (!stop)
+                ProcessRequest(server, filepath, pr, out skip);
+                if (!skip)
                 {
                     return true;
                 }
