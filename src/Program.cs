@@ -180,7 +180,7 @@ namespace BTEAdapter
             try
             {
                 cli.Connect();
-                string s = cli.ReceiveData();
+                cli.ReceiveData();
                 return true;
             }
             catch
